@@ -1,3 +1,4 @@
+using BraroliaSharp.Util;
 using CefSharp;
 using CefSharp.Wpf;
 using System;

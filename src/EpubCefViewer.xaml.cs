@@ -1,3 +1,4 @@
+using BraroliaSharp.Util;
 using CefSharp;
 using CefSharp.Wpf;
 using ExCSS;
@@ -21,6 +22,8 @@ using Image = System.Drawing.Image;
 using Size = System.Drawing.Size;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
+using Colors = System.Windows.Media.Colors;
+using Visibility = System.Windows.Visibility;
 
 namespace GalriTix
 {
@@ -902,12 +905,10 @@ namespace GalriTix
                             if (attr != null)
                             {
                                 string linkHtml = attr.Value;
-                                HtmlAttribute attr1 = new HtmlAttribute(htmlDoc);
-                                attr1.Name = "onmousedown";
+                                HtmlAttribute attr1 = htmlDoc.CreateAttribute("onmousedown");
                                 attr1.Value = string.Format("onChapterLink('{0}')", ToScriptAttributeLiteral(linkHtml));
 
-                                HtmlAttribute attr2 = new HtmlAttribute(htmlDoc);
-                                attr2.Name = "style";
+                                HtmlAttribute attr2 = htmlDoc.CreateAttribute("style");
                                 attr2.Value = "cursor: pointer;text-decoration: underline; color:blue";
                                 childNode.Attributes.Add(attr1);
                                 childNode.Attributes.Add(attr2);
@@ -925,8 +926,7 @@ namespace GalriTix
                                     HtmlAttribute attr = childNode.Attributes.FirstOrDefault(s => string.Compare(s.Name.ToLower(), "src") == 0);
                                     if (attr != null && !string.IsNullOrWhiteSpace(attr.Value))
                                     {
-                                        HtmlAttribute attr1 = new HtmlAttribute(htmlDoc);
-                                        attr1.Name = "onmousedown";
+                                        HtmlAttribute attr1 = htmlDoc.CreateAttribute("onmousedown");
                                         attr1.Value = string.Format("onImageClick('{0}')", ToScriptAttributeLiteral(attr.Value));
                                         childNode.Attributes.Add(attr1);
                                     }
@@ -1094,7 +1094,7 @@ namespace GalriTix
                                 }
                                 else if (styleAttr != null && !string.IsNullOrEmpty(styleAttr.Value))
                                 {
-                                    ExCSS.StyleRule styleRule = _stylesheetParser.ParseRule("style {" + styleAttr.Value + "}") as ExCSS.StyleRule;
+                                    ExCSS.StyleRule styleRule = _stylesheetParser.Parse("style {" + styleAttr.Value + "}").StyleRules.FirstOrDefault() as ExCSS.StyleRule;
                                     if (styleRule != null && styleRule.Style != null)
                                     {
                                         if (!string.IsNullOrEmpty(styleRule.Style.Width))
@@ -1347,7 +1347,7 @@ namespace GalriTix
                         string path = Path.Combine(_extractPath, _structure, item.Href);
                         if (File.Exists(path))
                         {
-                            IEnumerable<StyleRule> styleList = _stylesheetParser.Parse(File.ReadAllText(path)).Rules.Where(s =>
+                            IEnumerable<StyleRule> styleList = _stylesheetParser.Parse(File.ReadAllText(path)).StyleRules.Where(s =>
                                                             s.Type == RuleType.Style &&
                                                             s.Children != null &&
                                                             s.Children.Count(c => c.GetType().Equals(typeof(ExCSS.StyleDeclaration))) > 0).Cast<StyleRule>();

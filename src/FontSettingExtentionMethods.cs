@@ -1,3 +1,4 @@
+using BraroliaSharp.Util;
 using CefSharp.Wpf;
 using System;
 using System.Text;

@@ -104,7 +104,7 @@ namespace GalriTix.Pdf
         /// The callback is invoked right away with the requested page, not after the plugin has
         /// moved.
         /// </summary>
-        public void GoPage(int page, Action<Int32> loadCallback)
+        public void GoPage(int page, Action<Int32> loadCallback = null)
         {
             _isLoaded = false;
 
