@@ -155,6 +155,10 @@ namespace GalriTix
         {
             InitializeComponent();
 
+            viewer.ScrapSelected += BorderedCefBrowser_ScrapSelected;
+            viewer.LinkClicked += BorderedCefBrowser_LinkClicked;
+            viewer.ImageClicked += BorderedCefBrowser_ImageClicked;
+
             if (_stylesheetParser == null)
                 _stylesheetParser = new StylesheetParser(false, false, false, false, false, false);
         }
@@ -1565,7 +1569,7 @@ namespace GalriTix
 
         public void RemoveBodyStyle(string style)
         {
-            viewer.Browser.ExecuteScript("removeBodyStyle('" + EscapeScriptString(style) + "')");
+            viewer.Browser.ExecuteScript("removeBodyStyle(null, '" + EscapeScriptString(style) + "')");
         }
 
         public void ChangeFontFamily(string fontName, bool isRemove = false)

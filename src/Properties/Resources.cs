@@ -3,7 +3,8 @@ using System.IO;
 namespace GalriTix.Properties
 {
     /// <summary>
-    /// The chapter scripts, read from the files embedded under Resources/.
+    /// The chapter scripts, read from the files embedded under Resources/. The viewer script is
+    /// the paging script followed by the viewer's own part.
     /// </summary>
     internal static class Resources
     {
@@ -17,7 +18,7 @@ namespace GalriTix.Properties
 
         internal static string aladinviewer_1_0_1_min
         {
-            get { return _aladinviewer ?? (_aladinviewer = Read("aladinviewer_1_0_1_min.js")); }
+            get { return _aladinviewer ?? (_aladinviewer = paging_1_0_0_min + "\n" + Read("aladinviewer_1_0_1_min.js")); }
         }
 
         private static string Read(string fileName)
