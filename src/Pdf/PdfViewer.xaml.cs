@@ -102,13 +102,13 @@ namespace GalriTix.Pdf
         {
             InitializeComponent();
 
-            eraserCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/eraser.cur", UriKind.Absolute)).Stream);
-            penRedCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/penred.cur", UriKind.Absolute)).Stream);
-            penOrangeCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/penorange.cur", UriKind.Absolute)).Stream);
-            penGreenCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/pengreen.cur", UriKind.Absolute)).Stream);
-            penBlueCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/penblue.cur", UriKind.Absolute)).Stream);
-            penVioletCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/penviolet.cur", UriKind.Absolute)).Stream);
-            penBlackCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/images/penblack.cur", UriKind.Absolute)).Stream);
+            eraserCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/eraser.cur", UriKind.Absolute)).Stream);
+            penRedCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/penred.cur", UriKind.Absolute)).Stream);
+            penOrangeCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/penorange.cur", UriKind.Absolute)).Stream);
+            penGreenCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/pengreen.cur", UriKind.Absolute)).Stream);
+            penBlueCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/penblue.cur", UriKind.Absolute)).Stream);
+            penVioletCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/penviolet.cur", UriKind.Absolute)).Stream);
+            penBlackCursor = new System.Windows.Input.Cursor(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/GalriTix;component/images/penblack.cur", UriKind.Absolute)).Stream);
 
             //Initialize the global ResourceHandlerFactory, you'll setup your handler for each endpoint
             //you're interested intercepting.
