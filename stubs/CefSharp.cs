@@ -73,7 +73,6 @@ namespace CefSharp
     {
         bool CanExecuteJavascriptInMainFrame { get; }
         IBrowser GetBrowser();
-        void Load(string url);
     }
 
     public interface IContextMenuHandler
@@ -113,21 +112,18 @@ namespace CefSharp
     }
 
     /// <summary>
-    /// A response body with its MIME type, served for a registered URL.
+    /// A response registered for a URL; with no browser behind it, nothing ever reads it.
     /// </summary>
     public class ResourceHandler : IResourceHandler
     {
-        private Stream _stream;
-        private string _mimeType;
-
         public static ResourceHandler FromStream(Stream stream, string mimeType = "text/html", bool autoDisposeStream = false)
         {
-            return new ResourceHandler { _stream = stream, _mimeType = mimeType };
+            return new ResourceHandler();
         }
 
         public static ResourceHandler FromString(string text, Encoding encoding = null, bool autoDisposeStream = false, string mimeType = "text/html")
         {
-            return FromStream(new MemoryStream((encoding ?? Encoding.UTF8).GetBytes(text ?? string.Empty)), mimeType, autoDisposeStream);
+            return new ResourceHandler();
         }
     }
 
@@ -173,7 +169,6 @@ namespace CefSharp
 
         public static void LoadHtml(this IWebBrowser browser, string html, string url, Encoding encoding, bool oneTimeUse = false)
         {
-            browser.Load(url);
         }
 
         public static void ShowDevTools(this IWebBrowser browser)
