@@ -182,12 +182,12 @@ namespace GalriTix
         /// <summary>
         /// Empties the queue of chapters still to be counted and sets the cancel flag, so a
         /// pagingBrowser callback that is still in flight returns without starting the next
-        /// chapter. The flag is only set when chapters were still queued.
+        /// chapter. The flag is set whenever a count is running, also on its last chapter.
         /// </summary>
         public void Dispose()
         {
             viewer.Dispose();
-            if (_pagingQueue != null && _pagingQueue.Count > 0)
+            if (_pagingQueue != null)
             {
                 Itemref i = null;
                 while (_pagingQueue.Count > 0)
@@ -705,8 +705,9 @@ namespace GalriTix
         /// <summary>
         /// Counts the pages of each chapter one after another in the hidden pagingBrowser. Each
         /// finished chapter takes the next one from the queue and calls Paging again, so only one
-        /// chapter is loaded at a time. A call with isFirst while a count is running drains the
-        /// queue, reports a cancel and starts again from the first chapter.
+        /// chapter is loaded at a time. A call with isFirst while a count is running, also on its
+        /// last chapter, drains the queue, reports a cancel and starts again from the first
+        /// chapter; the callbacks of the cancelled count see that their queue was replaced and stop.
         /// </summary>
         public void Paging(bool isFirst, Itemref itemref = null)
         {
@@ -716,7 +717,7 @@ namespace GalriTix
                 _pagingQueue.TryDequeue(out itemref);
                 pagingBrowser.OnPaging(this, new PagingEventArgs { PagingStatus = PagingStatus.START, IsCanceled = false});
             }
-            else if (isFirst && _pagingQueue != null && _pagingQueue.Count > 0)
+            else if (isFirst && _pagingQueue != null)
             {
                 while (_pagingQueue.Count > 0)
                 {
@@ -736,16 +737,17 @@ namespace GalriTix
             html = this.SetBodyStyle(html);
             html = this.SetImgStyle(html);
             html = this.SetScripts(html, true);
+            ConcurrentQueue<Itemref> pagingQueue = _pagingQueue;
 
             pagingBrowser.LoadHtml(itemref, html, this.PageWidth, (i) =>
             {
 
-                if (_isPagingCancelRequested)
+                if (_isPagingCancelRequested || pagingQueue != _pagingQueue)
                     return;
 
                 pagingBrowser.GetScrollWidth(scrollWidth =>
                 {
-                    if (_isPagingCancelRequested)
+                    if (_isPagingCancelRequested || pagingQueue != _pagingQueue)
                         return;
 
 
@@ -758,7 +760,7 @@ namespace GalriTix
                     itemref.PageCount = pageCount;
                     pagingBrowser.OnPaging(this, new PagingEventArgs { PagingStatus = PagingStatus.PAGING, IsCanceled = false, Itemref = itemref });
 
-                    if (_pagingQueue.TryDequeue(out itemref))
+                    if (pagingQueue.TryDequeue(out itemref))
                     { 
                         //다음 챕터 페이징
                         this.Paging(false, itemref);
