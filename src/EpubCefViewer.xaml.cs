@@ -1132,8 +1132,8 @@ namespace GalriTix
                                 else if (_styleList != null && _styleList.Count > 0 && classAttr != null && !string.IsNullOrEmpty(classAttr.Value))
                                 {
                                     // Classes with max-width or max-height are removed from the
-                                    // element so that they cannot cap the size set here. The
-                                    // removal is a plain substring Replace on the class text.
+                                    // element so that they cannot cap the size set here. Only the
+                                    // whole class name is removed.
                                     var classArray = classAttr.Value.Split(' ').Where(s => !string.IsNullOrWhiteSpace(s));
                                     foreach (var classItem in classArray)
                                     {
@@ -1143,7 +1143,7 @@ namespace GalriTix
                                         {
                                             if (!string.IsNullOrEmpty(s.Style.MaxWidth) || !string.IsNullOrEmpty(s.Style.MaxHeight))
                                             {
-                                                classAttr.Value = classAttr.Value.Replace(classItem, string.Empty);
+                                                classAttr.Value = string.Join(" ", classAttr.Value.Split(' ').Where(c => c != classItem));
                                             }
                                         }
                                     }
@@ -1273,8 +1273,9 @@ namespace GalriTix
                     }
 
                     // If no usable size was found, the file's own pixel size is used, and it is
-                    // still clamped to the column.
-                    if (!isDiscard)
+                    // still clamped to the column. An image whose file can't be read keeps its own
+                    // attributes.
+                    if (!isDiscard && !imageSize.IsEmpty)
                     {
                         if (size != null && size.ImageWidth > 0 && size.ImageHeight > 0)
                         {
