@@ -3,6 +3,7 @@ using CefSharp;
 using CefSharp.Wpf;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -92,12 +93,12 @@ namespace GalriTix
         
         public static void GetPageFirstXPath(this ChromiumWebBrowser browser, TaskScheduler taskScheduler, double width, Action<bool, string> action)
         {
-            browser.EvaluateScript<string>(string.Format("ADVJS.DOMUtils.pageFirstXPath({0})", width), taskScheduler, action);
+            browser.EvaluateScript<string>(string.Format(CultureInfo.InvariantCulture, "ADVJS.DOMUtils.pageFirstXPath({0})", width), taskScheduler, action);
         }
         
         public static void GetPageFirstId(this ChromiumWebBrowser browser, TaskScheduler taskScheduler, double width, Action<bool, object> action)
         {
-            browser.EvaluateScript(string.Format("ADVJS.DOMUtils.pageFirstId({0})", width), taskScheduler, action);
+            browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "ADVJS.DOMUtils.pageFirstId({0})", width), taskScheduler, action);
         }
         
         public static void GetScrollWidth(this ChromiumWebBrowser browser, TaskScheduler taskScheduler, Action<bool, int> action)

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -682,7 +683,7 @@ namespace GalriTix
         {
             viewer.Browser.UiThreadRunSync(() =>
             {
-                viewer.Browser.ExecuteScript(string.Format("ADVJS.DOMUtils.resizing({0}, '{1}px', '{2}px', '{3}px');", PageWidth * (viewer.PageNo - 1), this.ActualWidth, this.PageHeight, this.ColumnWidth));
+                viewer.Browser.ExecuteScript(string.Format(CultureInfo.InvariantCulture, "ADVJS.DOMUtils.resizing({0}, '{1}px', '{2}px', '{3}px');", PageWidth * (viewer.PageNo - 1), this.ActualWidth, this.PageHeight, this.ColumnWidth));
             }, System.Windows.Threading.DispatcherPriority.Render);
         }
 
@@ -822,9 +823,9 @@ namespace GalriTix
             if (bodyNode != null)
             {
                 if (_isDualView)
-                    bodyNode.SetAttributeValue("style", string.Format("overflow: hidden; width: {0}px; height: {1}px; column-fill: auto; column-width: {2}px; column-gap: {3}px; padding: 0px !important; margin: 0px !important;", this.ActualWidth, this.PageHeight, this.ColumnWidth, _columnGap));
+                    bodyNode.SetAttributeValue("style", string.Format(CultureInfo.InvariantCulture, "overflow: hidden; width: {0}px; height: {1}px; column-fill: auto; column-width: {2}px; column-gap: {3}px; padding: 0px !important; margin: 0px !important;", this.ActualWidth, this.PageHeight, this.ColumnWidth, _columnGap));
                 else
-                    bodyNode.SetAttributeValue("style", string.Format("overflow: hidden; width: {0}px; height: {1}px; column-fill: auto; column-width: {0}px; column-gap: 0px; padding: 0px !important; margin: 0px !important;", this.ActualWidth, this.PageHeight));
+                    bodyNode.SetAttributeValue("style", string.Format(CultureInfo.InvariantCulture, "overflow: hidden; width: {0}px; height: {1}px; column-fill: auto; column-width: {0}px; column-gap: 0px; padding: 0px !important; margin: 0px !important;", this.ActualWidth, this.PageHeight));
                 return doc.DocumentNode.OuterHtml;
             }
             else
@@ -1039,7 +1040,7 @@ namespace GalriTix
                         {
                             if (node.ParentNode.HasAttributes && node.ParentNode.Attributes.Contains("height"))
                             {
-                                node.ParentNode.Attributes["height"].Value = string.Format("{0}px", this.ActualHeight - 10);
+                                node.ParentNode.Attributes["height"].Value = string.Format(CultureInfo.InvariantCulture, "{0}px", this.ActualHeight - 10);
                             }
                             queue.Clear();
                             isDiscard = true;
@@ -1084,7 +1085,7 @@ namespace GalriTix
                                 // style looked at.
                                 if (widthAttr != null && !string.IsNullOrEmpty(widthAttr.Value))
                                 {
-                                    if (double.TryParse(Regex.Match(widthAttr.Value.Trim(), imageSizePattern).Value, out width))
+                                    if (double.TryParse(Regex.Match(widthAttr.Value.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out width))
                                     {
                                         widthUnit = Regex.Replace(widthAttr.Value.Trim(), imageSizePattern, "");
                                         queue.Push(new ImageSize(width, height, (string.IsNullOrEmpty(widthUnit) ? "px" : widthUnit), ""));
@@ -1092,7 +1093,7 @@ namespace GalriTix
                                 }
                                 else if (heightAttr != null && !string.IsNullOrEmpty(heightAttr.Value))
                                 {
-                                    if (double.TryParse(Regex.Match(heightAttr.Value.Trim(), imageSizePattern).Value, out height))
+                                    if (double.TryParse(Regex.Match(heightAttr.Value.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                                     {
                                         heightUnit = Regex.Replace(heightAttr.Value.Trim(), imageSizePattern, "");
                                         queue.Push(new ImageSize(width, height, "", (string.IsNullOrEmpty(heightUnit) ? "px" : heightUnit)));
@@ -1105,7 +1106,7 @@ namespace GalriTix
                                     {
                                         if (!string.IsNullOrEmpty(styleRule.Style.Width))
                                         {
-                                            if (double.TryParse(Regex.Match(styleRule.Style.Width.Trim(), imageSizePattern).Value, out width))
+                                            if (double.TryParse(Regex.Match(styleRule.Style.Width.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out width))
                                             {
                                                 widthUnit = Regex.Replace(styleRule.Style.Width.Trim(), imageSizePattern, "");
                                                 queue.Push(new ImageSize(width, height, widthUnit, ""));
@@ -1117,7 +1118,7 @@ namespace GalriTix
                                         }
                                         else if (!string.IsNullOrEmpty(styleRule.Style.Height))
                                         {
-                                            if (double.TryParse(Regex.Match(styleRule.Style.Height.Trim(), imageSizePattern).Value, out height))
+                                            if (double.TryParse(Regex.Match(styleRule.Style.Height.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                                             {
                                                 heightUnit = Regex.Replace(styleRule.Style.Height.Trim(), imageSizePattern, "");
                                                 queue.Push(new ImageSize(width, height, "", heightUnit));
@@ -1160,7 +1161,7 @@ namespace GalriTix
                                         {
                                             if (!string.IsNullOrEmpty(s.Style.Width))
                                             {
-                                                if (double.TryParse(Regex.Match(s.Style.Width.Trim(), imageSizePattern).Value, out width))
+                                                if (double.TryParse(Regex.Match(s.Style.Width.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out width))
                                                 {
                                                     widthUnit = Regex.Replace(s.Style.Width.Trim(), imageSizePattern, "");
                                                     queue.Push(new ImageSize(width, height, widthUnit, ""));
@@ -1174,7 +1175,7 @@ namespace GalriTix
                                             }
                                             else if (!string.IsNullOrEmpty(s.Style.Height))
                                             {
-                                                if (double.TryParse(Regex.Match(s.Style.Height.Trim(), imageSizePattern).Value, out height))
+                                                if (double.TryParse(Regex.Match(s.Style.Height.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                                                 {
                                                     heightUnit = Regex.Replace(s.Style.Height.Trim(), imageSizePattern, "");
                                                     queue.Push(new ImageSize(width, height, "", heightUnit));
@@ -1330,8 +1331,8 @@ namespace GalriTix
             if (node.Attributes.Contains("id"))
                 node.Attributes["id"].Remove();
 
-            node.SetAttributeValue("width", string.Format("{0}px !important", imageSize.ImageWidth));
-            node.SetAttributeValue("height", string.Format("{0}px !important", imageSize.ImageHeight));
+            node.SetAttributeValue("width", string.Format(CultureInfo.InvariantCulture, "{0}px !important", imageSize.ImageWidth));
+            node.SetAttributeValue("height", string.Format(CultureInfo.InvariantCulture, "{0}px !important", imageSize.ImageHeight));
         }
         
 
@@ -1601,32 +1602,32 @@ namespace GalriTix
         }
 
         /// <summary>
-        /// The number is formatted with the current culture, so in a locale whose decimal separator
-        /// is a comma a value like 1.5 is written as "1,5" in the script call.
+        /// The number is written with the invariant culture, so 1.5 stays "1.5" in the script call
+        /// in a locale whose decimal separator is a comma.
         /// </summary>
         public void ChangeFontSize(double percent)
         {
-            viewer.Browser.ExecuteScript(string.Format("changeFontSize(null, {0})", percent));
+            viewer.Browser.ExecuteScript(string.Format(CultureInfo.InvariantCulture, "changeFontSize(null, {0})", percent));
         }
 
         public void ChangeLineHeight(double percent)
         {
-            viewer.Browser.ExecuteScript(string.Format("changeLineHeight(null, {0})", percent));
+            viewer.Browser.ExecuteScript(string.Format(CultureInfo.InvariantCulture, "changeLineHeight(null, {0})", percent));
         }
 
         public void ChangeMargin(double percent)
         {
-            viewer.Browser.ExecuteScript(string.Format("changeMargin(null, {0})", percent));
+            viewer.Browser.ExecuteScript(string.Format(CultureInfo.InvariantCulture, "changeMargin(null, {0})", percent));
         }
 
         public void ChangeTextIndent(double percent)
         {
-            viewer.Browser.ExecuteScript(string.Format("changeTextIndent(null, {0})", percent));
+            viewer.Browser.ExecuteScript(string.Format(CultureInfo.InvariantCulture, "changeTextIndent(null, {0})", percent));
         }
 
         public void ChangeBottom(double percent)
         {
-            viewer.Browser.ExecuteScript(string.Format("changeMarginBottom(null, {0})", percent));
+            viewer.Browser.ExecuteScript(string.Format(CultureInfo.InvariantCulture, "changeMarginBottom(null, {0})", percent));
         }
 
         public void ChangeParagraphAlign(string align)

@@ -1,6 +1,7 @@
 using BraroliaSharp.Util;
 using CefSharp.Wpf;
 using System;
+using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -66,7 +67,7 @@ namespace GalriTix
         {
             if (viewerHtmlStyle.Bottom > 0 && viewerHtmlStyle.Bottom != 1)
             {
-                browser.EvaluateScript(string.Format("changeMarginBottom(null, {0})", viewerHtmlStyle.Bottom), taskScheduler, a => {
+                browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "changeMarginBottom(null, {0})", viewerHtmlStyle.Bottom), taskScheduler, a => {
                     action?.Invoke(a);
                 });
             }
@@ -82,7 +83,7 @@ namespace GalriTix
         {
             if (viewerHtmlStyle.TextIndent > 0 && viewerHtmlStyle.TextIndent != 1)
             {
-                browser.EvaluateScript(string.Format("changeTextIndent(null, {0})", viewerHtmlStyle.TextIndent), taskScheduler, a => {
+                browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "changeTextIndent(null, {0})", viewerHtmlStyle.TextIndent), taskScheduler, a => {
                     action?.Invoke(a);
                 });
             }
@@ -98,7 +99,7 @@ namespace GalriTix
         {
             if (viewerHtmlStyle.Margin != 0)
             {
-                browser.EvaluateScript(string.Format("changeMargin(null, {0})", viewerHtmlStyle.Margin), taskScheduler, a => {
+                browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "changeMargin(null, {0})", viewerHtmlStyle.Margin), taskScheduler, a => {
                     action?.Invoke(a);
                 });
             }
@@ -116,7 +117,7 @@ namespace GalriTix
         {
             if (viewerHtmlStyle.LineHeight > 0 && viewerHtmlStyle.LineHeight != 1)
             {
-                browser.EvaluateScript(string.Format("changeLineHeight(null, {0})", viewerHtmlStyle.LineHeight), taskScheduler, a => {
+                browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "changeLineHeight(null, {0})", viewerHtmlStyle.LineHeight), taskScheduler, a => {
                     action?.Invoke(a);
                 });
             }
@@ -163,7 +164,7 @@ namespace GalriTix
             {
                 if (viewerHtmlStyle.FontSize > 0 && viewerHtmlStyle.FontSize != 1)
                 {
-                    browser.EvaluateScript(string.Format("changeFontSize(null, {0})", viewerHtmlStyle.FontSize), taskScheduler, f => {
+                    browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "changeFontSize(null, {0})", viewerHtmlStyle.FontSize), taskScheduler, f => {
                         action?.Invoke(f);
                     });
                 }
@@ -179,7 +180,7 @@ namespace GalriTix
                 browser.EvaluateScript("changeFontFamily(null, '" + JsString(viewerHtmlStyle.FontName) + "')", taskScheduler, b => {
                     if (viewerHtmlStyle.FontSize > 0 && viewerHtmlStyle.FontSize != 1)
                     {
-                        browser.EvaluateScript(string.Format("changeFontSize(null, {0})", viewerHtmlStyle.FontSize), taskScheduler, f => {
+                        browser.EvaluateScript(string.Format(CultureInfo.InvariantCulture, "changeFontSize(null, {0})", viewerHtmlStyle.FontSize), taskScheduler, f => {
                             action?.Invoke(f);
                         });
                     }
