@@ -186,10 +186,11 @@ namespace GalriTix
                                                 IsLoading = false;
                                                 if (_loadCallback != null)
                                                 {
-                                                    _loadCallback(null);
-                                                    // Cleared after calling so one Load gets at most one
-                                                    // load callback.
+                                                    // Cleared before calling so one Load gets at most one
+                                                    // load callback, and a Load made inside it keeps its own.
+                                                    Action<object> loadCallback = _loadCallback;
                                                     _loadCallback = null;
+                                                    loadCallback(null);
                                                 }
 
                                                 StartRenderTimer();
@@ -326,8 +327,9 @@ namespace GalriTix
 
             if (_renderCallback != null)
             {
-                _renderCallback(null);
+                Action<object> renderCallback = _renderCallback;
                 _renderCallback = null;
+                renderCallback(null);
             }
         }
 

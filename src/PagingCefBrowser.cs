@@ -59,11 +59,13 @@ namespace GalriTix
                                     this.SetTextIndent(ViewerHtmlStyle, uiThreadTaskScheduler, s => {
                                         this.SetBottom(ViewerHtmlStyle, uiThreadTaskScheduler, f => {
                                             this.SetTextAlign(ViewerHtmlStyle, uiThreadTaskScheduler, g => {
-                                                // The callback is cleared after one call, so a later
+                                                // The callback is cleared before its one call, so a later
                                                 // load-state change without a new LoadHtml call does
-                                                // not report the chapter again.
-                                                _loadCallback?.Invoke(_itemref);
+                                                // not report the chapter again, and a LoadHtml made
+                                                // inside the callback keeps its own callback.
+                                                Action<Itemref> loadCallback = _loadCallback;
                                                 _loadCallback = null;
+                                                loadCallback?.Invoke(_itemref);
                                             });
                                         });
                                     });
