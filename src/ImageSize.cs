@@ -33,6 +33,7 @@ namespace GalriTix
             }
             else if (string.Compare(widthUnit.ToLower(), "em") == 0)
             {
+                WidthEm = width;
                 WidthPx = width * 16;
                 WidthUnit = ImageUnit.EM;
             }
@@ -59,6 +60,7 @@ namespace GalriTix
             }
             else if (string.Compare(heightUnit.ToLower(), "em") == 0)
             {
+                HeightEm = height;
                 HeightPx = height * 16;
                 HeightUnit = ImageUnit.EM;
             }

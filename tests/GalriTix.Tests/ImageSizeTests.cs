@@ -8,7 +8,7 @@ namespace GalriTix.Tests
         [InlineData("%", 50, ImageUnit.PERCENT, 0.5, 0)]
         [InlineData("px", 32, ImageUnit.PIXELS, 2, 0)]
         [InlineData("PT", 24, ImageUnit.POINTS, 2, 0)]
-        [InlineData("em", 2, ImageUnit.EM, 0, 32)]
+        [InlineData("em", 2, ImageUnit.EM, 2, 32)]
         [InlineData("", 10, ImageUnit.NONE, 1, 0)]
         public void EachUnitOfTheWidth(string unit, double width, ImageUnit expectedUnit, double em, double px)
         {
@@ -24,7 +24,7 @@ namespace GalriTix.Tests
         [InlineData("%", 50, ImageUnit.PERCENT, 0.5, 0)]
         [InlineData("px", 32, ImageUnit.PIXELS, 2, 0)]
         [InlineData("pt", 24, ImageUnit.POINTS, 2, 0)]
-        [InlineData("Em", 2, ImageUnit.EM, 0, 32)]
+        [InlineData("Em", 2, ImageUnit.EM, 2, 32)]
         public void EachUnitOfTheHeightAndTheUnitItReports(string unit, double height, ImageUnit expectedUnit, double em, double px)
         {
             var size = new ImageSize(0, height, "", unit);
