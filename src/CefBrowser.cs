@@ -16,7 +16,7 @@ namespace GalriTix
             BrowserSettings.Databases = CefState.Disabled;
             BrowserSettings.LocalStorage = CefState.Disabled;
             BrowserSettings.Plugins = CefState.Disabled;
-            BrowserSettings.WebSecurity = CefState.Disabled;
+            BrowserSettings.WebSecurity = CefState.Enabled;
             BrowserSettings.WebGl = CefState.Enabled;
         }
 
@@ -30,14 +30,14 @@ namespace GalriTix
             base.OnCleanupElementChanged(oldValue, newValue);
         }
 
-        protected override void OnKeyDown(KeyEventArgs e)
+        protected override void OnPreviewKeyDown(KeyEventArgs e)
         {
-            base.OnKeyDown(e);
-
             if ((e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control) ||
                 (e.Key == Key.A && Keyboard.Modifiers == ModifierKeys.Control) ||
                 (e.Key == Key.X && Keyboard.Modifiers == ModifierKeys.Control))
                 e.Handled = true;
+
+            base.OnPreviewKeyDown(e);
         }
     }
 
