@@ -992,7 +992,8 @@ namespace GalriTix.Pdf
         /// does not create undo entries. They are reattached afterwards because assigning Strokes
         /// replaces the collection the old handlers were on. The left canvas shows page and the
         /// right shows page + 1. The stored collections are assigned by reference, so later drawing
-        /// changes the dictionary's entries too. Undo and redo history does not carry over between
+        /// changes the dictionary's entries too; a page without an entry gets a new collection, so
+        /// the entry shown before is not cleared. Undo and redo history does not carry over between
         /// pages.
         /// </summary>
         public void SetStrokes(Dictionary<int, StrokeCollection> strokes, int page)
@@ -1008,7 +1009,7 @@ namespace GalriTix.Pdf
                 }
                 else
                 {
-                    this.icLeft.Strokes.Clear();
+                    this.icLeft.Strokes = new StrokeCollection();
                 }
 
                 if (strokes.ContainsKey(page + 1))
@@ -1017,7 +1018,7 @@ namespace GalriTix.Pdf
                 }
                 else
                 {
-                    this.icRight.Strokes.Clear();
+                    this.icRight.Strokes = new StrokeCollection();
                 }
             }
             else
