@@ -133,6 +133,7 @@ namespace GalriTix.Pdf
             this.Loaded += (s, e) =>
             {
                 this.icLeft.StrokeErasing += IcLeft_StrokeErasing;
+                this.icRight.StrokeErasing += IcLeft_StrokeErasing;
                 this.icLeft.MouseUp += IcLeft_MouseUp;
                 this.icRight.MouseUp += IcRight_MouseUp;
 
