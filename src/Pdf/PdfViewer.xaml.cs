@@ -645,7 +645,7 @@ namespace GalriTix.Pdf
         {
             if (svViewer.VerticalScrollBarVisibility == ScrollBarVisibility.Auto)
             {
-                if (isClick || !(svViewer.ContentVerticalOffset < svViewer.ScrollableHeight))
+                if ((isClick || !(svViewer.ContentVerticalOffset < svViewer.ScrollableHeight)) && _page + 1 < _pageLength)
                 {
                     _page++;
                     GoPage(_page);
@@ -666,7 +666,7 @@ namespace GalriTix.Pdf
                     GoPage(_page);
                     cbPageNumber(_page + 1);
                 }
-                else if (ViewType == ViewType.FITPAGE && (_page + 1 < _pageLength))
+                else if (ViewType == ViewType.FITPAGE && (_page + (_page == 0 ? 1 : 2) < _pageLength))
                 {
                     if (pageChangedCallback != null)
                     {
@@ -691,7 +691,7 @@ namespace GalriTix.Pdf
         {
             if (svViewer.VerticalScrollBarVisibility == ScrollBarVisibility.Auto)
             {
-                if (isClick || svViewer.ContentVerticalOffset == 0)
+                if ((isClick || svViewer.ContentVerticalOffset == 0) && _page > 0)
                 {
                     _page--;
                     GoPage(_page);
