@@ -732,19 +732,23 @@ namespace GalriTix.Pdf
         }
 
         /// <summary>
-        /// The page-number handler is attached after the page-up request, and the callback receives
-        /// the page as 1-based.
+        /// The page-number handler is attached after the page-up request and removed after its
+        /// first call, and the callback receives the page as 1-based.
         /// </summary>
         public void PageUp(Action<int> cbPageNumber)
         {
             this.cefViewer.PageUp();
-            this.cefViewer.PageNumber += (s, e) => { cbPageNumber(e + 1); };
+            EventHandler<int> handler = null;
+            handler = (s, e) => { this.cefViewer.PageNumber -= handler; cbPageNumber(e + 1); };
+            this.cefViewer.PageNumber += handler;
         }
 
         public void PageDown(Action<int> cbPageNumber)
         {
             this.cefViewer.PageDown();
-            this.cefViewer.PageNumber += (s, e) => { cbPageNumber(e + 1); };
+            EventHandler<int> handler = null;
+            handler = (s, e) => { this.cefViewer.PageNumber -= handler; cbPageNumber(e + 1); };
+            this.cefViewer.PageNumber += handler;
         }
 
         /// <summary>
