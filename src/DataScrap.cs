@@ -1238,9 +1238,9 @@ namespace GalriTix
                     {
                         // A deferred query: Count and ElementAt below run it again over the list
                         // each time, so the loop costs on the order of starts times points.
-                        var StartPoint = scrapPdfCoordinatesList.Where(s => s.style == 0);
+                        var startPoints = scrapPdfCoordinatesList.Where(s => s.style == 0);
 
-                        if (StartPoint != null && StartPoint.Count() > 0)
+                        if (startPoints != null && startPoints.Count() > 0)
                         {
 
                             System.Windows.Ink.DrawingAttributes drawingattributes = new System.Windows.Ink.DrawingAttributes();
@@ -1258,31 +1258,31 @@ namespace GalriTix
                             int pointStartIndex = 0;
                             int pointIndex = 0;
 
-                            for (int i = 0; i < StartPoint.Count(); i++)
+                            for (int i = 0; i < startPoints.Count(); i++)
                             {
                                 // IndexOf finds the object by reference, which is exact here
                                 // because every element of the list is a distinct instance.
-                                pointStartIndex = scrapPdfCoordinatesList.IndexOf(StartPoint.ElementAt(i));
+                                pointStartIndex = scrapPdfCoordinatesList.IndexOf(startPoints.ElementAt(i));
                                 // A stroke runs from its start point to just before the next start
                                 // point, or to the end of the list for the last one. For starts at
                                 // 0 and 5 in 8 points, the strokes cover 0 to 4 and 5 to 7.
-                                pointIndex = StartPoint.ElementAtOrDefault(i + 1) == null ? scrapPdfCoordinatesList.Count() : scrapPdfCoordinatesList.IndexOf(StartPoint.ElementAt(i + 1));
+                                pointIndex = startPoints.ElementAtOrDefault(i + 1) == null ? scrapPdfCoordinatesList.Count() : scrapPdfCoordinatesList.IndexOf(startPoints.ElementAt(i + 1));
 
                                 // Points that come before the first style-0 entry are never part
                                 // of any stroke and are dropped.
                                 if (pointIndex > 0 && pointStartIndex < pointIndex)
                                 {
-                                    System.Windows.Input.StylusPointCollection six = new System.Windows.Input.StylusPointCollection();
+                                    System.Windows.Input.StylusPointCollection stylusPoints = new System.Windows.Input.StylusPointCollection();
 
                                     for (int j = pointStartIndex; j < pointIndex; j++)
                                     {
-                                        six.Add(new System.Windows.Input.StylusPoint(scrapPdfCoordinatesList[j].x, scrapPdfCoordinatesList[j].y));
+                                        stylusPoints.Add(new System.Windows.Input.StylusPoint(scrapPdfCoordinatesList[j].x, scrapPdfCoordinatesList[j].y));
                                     }
 
                                     // Created lazily, so strokes stays null when no range yields
                                     // points, and the next read rebuilds from scratch.
                                     if (strokes == null) strokes = new System.Windows.Ink.StrokeCollection();
-                                    strokes.Add(new System.Windows.Ink.Stroke(six, drawingattributes));
+                                    strokes.Add(new System.Windows.Ink.Stroke(stylusPoints, drawingattributes));
                                 }
 
                             }
