@@ -912,13 +912,13 @@ namespace GalriTix
                             if (attr != null)
                             {
                                 string linkHtml = attr.Value;
-                                HtmlAttribute attr1 = htmlDoc.CreateAttribute("onmousedown");
-                                attr1.Value = string.Format("onChapterLink('{0}')", ToScriptAttributeLiteral(linkHtml));
+                                HtmlAttribute onMouseDownAttr = htmlDoc.CreateAttribute("onmousedown");
+                                onMouseDownAttr.Value = string.Format("onChapterLink('{0}')", ToScriptAttributeLiteral(linkHtml));
 
-                                HtmlAttribute attr2 = htmlDoc.CreateAttribute("style");
-                                attr2.Value = "cursor: pointer;text-decoration: underline; color:blue";
-                                childNode.Attributes.Add(attr1);
-                                childNode.Attributes.Add(attr2);
+                                HtmlAttribute styleAttr = htmlDoc.CreateAttribute("style");
+                                styleAttr.Value = "cursor: pointer;text-decoration: underline; color:blue";
+                                childNode.Attributes.Add(onMouseDownAttr);
+                                childNode.Attributes.Add(styleAttr);
                                 childNode.Attributes.Remove(attr);
                             }
                         }
@@ -933,9 +933,9 @@ namespace GalriTix
                                     HtmlAttribute attr = childNode.Attributes.FirstOrDefault(s => string.Compare(s.Name.ToLower(), "src") == 0);
                                     if (attr != null && !string.IsNullOrWhiteSpace(attr.Value))
                                     {
-                                        HtmlAttribute attr1 = htmlDoc.CreateAttribute("onmousedown");
-                                        attr1.Value = string.Format("onImageClick('{0}')", ToScriptAttributeLiteral(attr.Value));
-                                        childNode.Attributes.Add(attr1);
+                                        HtmlAttribute onMouseDownAttr = htmlDoc.CreateAttribute("onmousedown");
+                                        onMouseDownAttr.Value = string.Format("onImageClick('{0}')", ToScriptAttributeLiteral(attr.Value));
+                                        childNode.Attributes.Add(onMouseDownAttr);
                                     }
                                 }
                             }
@@ -964,21 +964,21 @@ namespace GalriTix
         {
             HtmlDocument doc = new HtmlDocument();
             doc.LoadHtml(html);
-            HtmlNodeCollection tableNodeList = doc.DocumentNode.SelectNodes(".//div");
-            if (tableNodeList != null && tableNodeList.Count > 0)
+            HtmlNodeCollection divNodeList = doc.DocumentNode.SelectNodes(".//div");
+            if (divNodeList != null && divNodeList.Count > 0)
             {
-                foreach (HtmlNode tabDivNode in tableNodeList)
+                foreach (HtmlNode divNode in divNodeList)
                 {
-                    if (tabDivNode.Attributes.Contains("width"))
-                        tabDivNode.Attributes["width"].Remove();
-                    if (tabDivNode.Attributes.Contains("height"))
-                        tabDivNode.Attributes["height"].Remove();
-                    if (tabDivNode.Attributes.Contains("style"))
-                        tabDivNode.Attributes["style"].Remove();
-                    if (tabDivNode.Attributes.Contains("class"))
-                        tabDivNode.Attributes["class"].Remove();
-                    if (tabDivNode.Attributes.Contains("id"))
-                        tabDivNode.Attributes["id"].Remove();
+                    if (divNode.Attributes.Contains("width"))
+                        divNode.Attributes["width"].Remove();
+                    if (divNode.Attributes.Contains("height"))
+                        divNode.Attributes["height"].Remove();
+                    if (divNode.Attributes.Contains("style"))
+                        divNode.Attributes["style"].Remove();
+                    if (divNode.Attributes.Contains("class"))
+                        divNode.Attributes["class"].Remove();
+                    if (divNode.Attributes.Contains("id"))
+                        divNode.Attributes["id"].Remove();
                 }
                 return doc.DocumentNode.OuterHtml;
             }
