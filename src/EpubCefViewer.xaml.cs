@@ -1000,7 +1000,6 @@ namespace GalriTix
             double marginHeight = this.ActualHeight - 50;
 
             string imageSizePattern = @"(\d*\.?\d+)";
-            IEnumerable<Item> cssList = _package.Manifest.Item.Where(s => string.Compare(s.Mediatype, "text/css") == 0);
 
             HtmlDocument doc = new HtmlDocument();
             doc.LoadHtml(html);
@@ -1015,7 +1014,7 @@ namespace GalriTix
                     // at the outermost sized element. Each inner percentage then scales the size
                     // found so far. With a 430px limit, an outer div at 50% gives 215px, and an
                     // inner 80% then gives 172px, with the height kept in proportion.
-                    Stack<ImageSize> queue = new Stack<ImageSize>();
+                    Stack<ImageSize> sizeStack = new Stack<ImageSize>();
                     ImageSize size = null;
                     System.Drawing.Size imageSize = GetImageSize(imgNode);
 
@@ -1031,7 +1030,7 @@ namespace GalriTix
                     {
                         if (imgNode.Attributes != null && imgNode.Attributes.Contains("src") && imgNode.Attributes["src"].Value.Contains("svg"))
                         {
-                            queue.Clear();
+                            sizeStack.Clear();
                             isDiscard = true;
                             break;
                         }
@@ -1042,14 +1041,14 @@ namespace GalriTix
                             {
                                 node.ParentNode.Attributes["height"].Value = string.Format(CultureInfo.InvariantCulture, "{0}px", this.ActualHeight - 10);
                             }
-                            queue.Clear();
+                            sizeStack.Clear();
                             isDiscard = true;
                             break;
                         }
 
                         if (string.Compare(node.Name, "table", StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            queue.Clear();
+                            sizeStack.Clear();
                             isDiscard = true;
                             break;
                         }
@@ -1058,7 +1057,7 @@ namespace GalriTix
                         if (!isBig && node.ParentNode != null && string.Compare(node.ParentNode.Name, "div", StringComparison.OrdinalIgnoreCase) == 0 &&
                             node.ParentNode.ParentNode != null && string.Compare(node.ParentNode.ParentNode.Name, "div", StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            queue.Clear();
+                            sizeStack.Clear();
                             isDiscard = true;
                             break;
                         }
@@ -1088,7 +1087,7 @@ namespace GalriTix
                                     if (double.TryParse(Regex.Match(widthAttr.Value.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out width))
                                     {
                                         widthUnit = Regex.Replace(widthAttr.Value.Trim(), imageSizePattern, "");
-                                        queue.Push(new ImageSize(width, height, (string.IsNullOrEmpty(widthUnit) ? "px" : widthUnit), ""));
+                                        sizeStack.Push(new ImageSize(width, height, (string.IsNullOrEmpty(widthUnit) ? "px" : widthUnit), ""));
                                     }
                                 }
                                 else if (heightAttr != null && !string.IsNullOrEmpty(heightAttr.Value))
@@ -1096,7 +1095,7 @@ namespace GalriTix
                                     if (double.TryParse(Regex.Match(heightAttr.Value.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                                     {
                                         heightUnit = Regex.Replace(heightAttr.Value.Trim(), imageSizePattern, "");
-                                        queue.Push(new ImageSize(width, height, "", (string.IsNullOrEmpty(heightUnit) ? "px" : heightUnit)));
+                                        sizeStack.Push(new ImageSize(width, height, "", (string.IsNullOrEmpty(heightUnit) ? "px" : heightUnit)));
                                     }
                                 }
                                 else if (styleAttr != null && !string.IsNullOrEmpty(styleAttr.Value))
@@ -1109,11 +1108,11 @@ namespace GalriTix
                                             if (double.TryParse(Regex.Match(styleRule.Style.Width.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out width))
                                             {
                                                 widthUnit = Regex.Replace(styleRule.Style.Width.Trim(), imageSizePattern, "");
-                                                queue.Push(new ImageSize(width, height, widthUnit, ""));
+                                                sizeStack.Push(new ImageSize(width, height, widthUnit, ""));
                                             }
                                             else if (string.Compare(styleRule.Style.Width, "auto") == 0)
                                             {
-                                                queue.Push(new ImageSize(100, 0, "%", ""));
+                                                sizeStack.Push(new ImageSize(100, 0, "%", ""));
                                             }
                                         }
                                         else if (!string.IsNullOrEmpty(styleRule.Style.Height))
@@ -1121,11 +1120,11 @@ namespace GalriTix
                                             if (double.TryParse(Regex.Match(styleRule.Style.Height.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                                             {
                                                 heightUnit = Regex.Replace(styleRule.Style.Height.Trim(), imageSizePattern, "");
-                                                queue.Push(new ImageSize(width, height, "", heightUnit));
+                                                sizeStack.Push(new ImageSize(width, height, "", heightUnit));
                                             }
                                             else if (string.Compare(styleRule.Style.Height, "auto") == 0)
                                             {
-                                                queue.Push(new ImageSize(0, 100, "", "%"));
+                                                sizeStack.Push(new ImageSize(0, 100, "", "%"));
                                             }
                                         }
                                     }
@@ -1164,12 +1163,12 @@ namespace GalriTix
                                                 if (double.TryParse(Regex.Match(s.Style.Width.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out width))
                                                 {
                                                     widthUnit = Regex.Replace(s.Style.Width.Trim(), imageSizePattern, "");
-                                                    queue.Push(new ImageSize(width, height, widthUnit, ""));
+                                                    sizeStack.Push(new ImageSize(width, height, widthUnit, ""));
                                                     break;
                                                 }
                                                 else if (string.Compare(s.Style.Width, "auto") == 0)
                                                 {
-                                                    queue.Push(new ImageSize(100, 0, "%", ""));
+                                                    sizeStack.Push(new ImageSize(100, 0, "%", ""));
                                                     break;
                                                 }
                                             }
@@ -1178,12 +1177,12 @@ namespace GalriTix
                                                 if (double.TryParse(Regex.Match(s.Style.Height.Trim(), imageSizePattern).Value, NumberStyles.Float, CultureInfo.InvariantCulture, out height))
                                                 {
                                                     heightUnit = Regex.Replace(s.Style.Height.Trim(), imageSizePattern, "");
-                                                    queue.Push(new ImageSize(width, height, "", heightUnit));
+                                                    sizeStack.Push(new ImageSize(width, height, "", heightUnit));
                                                     break;
                                                 }
                                                 else if (string.Compare(s.Style.Height, "auto") == 0)
                                                 {
-                                                    queue.Push(new ImageSize(0, 100, "", "%"));
+                                                    sizeStack.Push(new ImageSize(0, 100, "", "%"));
                                                     break;
                                                 }
                                             }
@@ -1200,38 +1199,38 @@ namespace GalriTix
                         }
                     }
 
-                    if (queue != null && queue.Count > 0)
+                    if (sizeStack != null && sizeStack.Count > 0)
                     {
-                        while (queue.Count > 0)
+                        while (sizeStack.Count > 0)
                         {
-                            ImageSize stack = queue.Pop();
+                            ImageSize nodeSize = sizeStack.Pop();
                             if (size == null)
                             {
                                 size = new ImageSize();
-                                if (stack.ImageUnit == ImageUnit.EM)
+                                if (nodeSize.ImageUnit == ImageUnit.EM)
                                 {
-                                    if (stack.WidthUnit != ImageUnit.NONE)
+                                    if (nodeSize.WidthUnit != ImageUnit.NONE)
                                     {
-                                        size.ImageWidth = stack.WidthPx;
+                                        size.ImageWidth = nodeSize.WidthPx;
                                         // The other side keeps the image's own aspect ratio. A
                                         // 600x400 image set to 300px wide gets a height of 200px.
-                                        size.ImageHeight = (imageSize.Height * stack.WidthPx) / imageSize.Width;
+                                        size.ImageHeight = (imageSize.Height * nodeSize.WidthPx) / imageSize.Width;
                                     }
-                                    else if (stack.HeightUnit != ImageUnit.NONE)
+                                    else if (nodeSize.HeightUnit != ImageUnit.NONE)
                                     {
-                                        size.ImageHeight = stack.HeightPx;
-                                        size.ImageWidth = (imageSize.Width * stack.HeightPx) / imageSize.Height;
+                                        size.ImageHeight = nodeSize.HeightPx;
+                                        size.ImageWidth = (imageSize.Width * nodeSize.HeightPx) / imageSize.Height;
                                     }
                                 }
-                                else if (stack.ImageUnit == ImageUnit.PERCENT)
+                                else if (nodeSize.ImageUnit == ImageUnit.PERCENT)
                                 {
-                                    double percent = stack.WidthUnit != ImageUnit.NONE ? (stack.Width / 100) : (stack.Height / 100);
-                                    if (stack.WidthUnit != ImageUnit.NONE)
+                                    double percent = nodeSize.WidthUnit != ImageUnit.NONE ? (nodeSize.Width / 100) : (nodeSize.Height / 100);
+                                    if (nodeSize.WidthUnit != ImageUnit.NONE)
                                     {
                                         size.ImageWidth = marginWidth * percent;
                                         size.ImageHeight = (size.ImageWidth * imageSize.Height) / imageSize.Width;
                                     }
-                                    else if (stack.HeightUnit != ImageUnit.NONE)
+                                    else if (nodeSize.HeightUnit != ImageUnit.NONE)
                                     {
                                         size.ImageHeight = marginHeight * percent;
                                         size.ImageWidth = (imageSize.Width * size.ImageHeight) / imageSize.Height;
@@ -1240,29 +1239,29 @@ namespace GalriTix
                             }
                             else
                             {
-                                if (stack.ImageUnit == ImageUnit.EM)
+                                if (nodeSize.ImageUnit == ImageUnit.EM)
                                 {
-                                    if (stack.WidthUnit != ImageUnit.NONE)
+                                    if (nodeSize.WidthUnit != ImageUnit.NONE)
                                     {
-                                        size.ImageWidth = stack.WidthPx;
-                                        size.ImageHeight = (imageSize.Height * stack.WidthPx) / imageSize.Width;
+                                        size.ImageWidth = nodeSize.WidthPx;
+                                        size.ImageHeight = (imageSize.Height * nodeSize.WidthPx) / imageSize.Width;
                                     }
-                                    else if (stack.HeightUnit != ImageUnit.NONE)
+                                    else if (nodeSize.HeightUnit != ImageUnit.NONE)
                                     {
-                                        size.ImageHeight = stack.HeightPx;
-                                        size.ImageWidth = (imageSize.Width * stack.HeightPx) / imageSize.Height;
+                                        size.ImageHeight = nodeSize.HeightPx;
+                                        size.ImageWidth = (imageSize.Width * nodeSize.HeightPx) / imageSize.Height;
                                     }
                                 }
-                                else if (stack.ImageUnit == ImageUnit.PERCENT)
+                                else if (nodeSize.ImageUnit == ImageUnit.PERCENT)
                                 {
-                                    double percent = stack.WidthUnit != ImageUnit.NONE ? (stack.Width / 100) : (stack.Height / 100);
-                                    if (stack.WidthUnit != ImageUnit.NONE)
+                                    double percent = nodeSize.WidthUnit != ImageUnit.NONE ? (nodeSize.Width / 100) : (nodeSize.Height / 100);
+                                    if (nodeSize.WidthUnit != ImageUnit.NONE)
                                     {
                                         double width = size.ImageWidth;
                                         size.ImageWidth = size.ImageWidth * percent;
                                         size.ImageHeight = (size.ImageHeight * size.ImageWidth) / width;
                                     }
-                                    else if (stack.HeightUnit != ImageUnit.NONE)
+                                    else if (nodeSize.HeightUnit != ImageUnit.NONE)
                                     {
                                         double height = size.ImageHeight;
                                         size.ImageHeight = size.ImageHeight * percent;
