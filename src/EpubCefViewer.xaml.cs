@@ -77,7 +77,7 @@ namespace GalriTix
 
         public List<Item> ItemList
         {
-            get { return (_package != null && _package.Manifest != null && _package.Manifest != null) ? _package.Manifest.Item : null; }
+            get { return (_package != null && _package.Manifest != null) ? _package.Manifest.Item : null; }
         }
 
         public int ChapterNo { get { return viewer.ChapterNo; } }
@@ -492,9 +492,7 @@ namespace GalriTix
         /// </summary>
         public string GetHtml(int chapterNo, bool isPaging = false)
         {
-            string html = string.Empty;
-
-            html = _package.Spine.Itemref[chapterNo].Html;
+            string html = _package.Spine.Itemref[chapterNo].Html;
             html = SetBodyStyle(html);
 
             //이미지 처리
@@ -534,8 +532,7 @@ namespace GalriTix
         /// </summary>
         public int GetCurrentPageNo()
         {
-            int no = 1;
-            no = _package.Spine.Itemref.Take(viewer.ChapterNo).Sum(s => s.PageCount);
+            int no = _package.Spine.Itemref.Take(viewer.ChapterNo).Sum(s => s.PageCount);
             no = no + viewer.PageNo;
             return no != 0 ? no : 1;
         }
