@@ -132,8 +132,8 @@ namespace GalriTix.Pdf
 
             this.Loaded += (s, e) =>
             {
-                this.icLeft.StrokeErasing += IcLeft_StrokeErasing;
-                this.icRight.StrokeErasing += IcLeft_StrokeErasing;
+                this.icLeft.StrokeErasing += InkCanvas_StrokeErasing;
+                this.icRight.StrokeErasing += InkCanvas_StrokeErasing;
                 this.icLeft.MouseUp += IcLeft_MouseUp;
                 this.icRight.MouseUp += IcRight_MouseUp;
 
@@ -392,7 +392,7 @@ namespace GalriTix.Pdf
         /// Strokes erased while either canvas is in EraseByPoint mode are gathered here until the
         /// matching mouse up turns them into a single undo entry.
         /// </summary>
-        private void IcLeft_StrokeErasing(object sender, System.Windows.Controls.InkCanvasStrokeErasingEventArgs e)
+        private void InkCanvas_StrokeErasing(object sender, System.Windows.Controls.InkCanvasStrokeErasingEventArgs e)
         {
             if (this.icLeft.EditingMode == InkCanvasEditingMode.EraseByPoint || this.icRight.EditingMode == InkCanvasEditingMode.EraseByPoint)
             {
