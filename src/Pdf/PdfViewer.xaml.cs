@@ -67,8 +67,8 @@ namespace GalriTix.Pdf
         public List<NavPoint> NavPointList;
         private PageRect _firstPageRect;
 
-        private Stack<InkCanvasStroke> _undoStrokeQueue;
-        private Stack<InkCanvasStroke> _redoStrokeQueue;
+        private Stack<InkCanvasStroke> _undoStrokeStack;
+        private Stack<InkCanvasStroke> _redoStrokeStack;
         private StrokeCollection _erasingStrokes;
         private bool _isUndo;
 
@@ -354,15 +354,15 @@ namespace GalriTix.Pdf
         {
             if (this.icRight.EditingMode == InkCanvasEditingMode.EraseByPoint && _erasingStrokes != null && _erasingStrokes.Count > 0)
             {
-                if (_undoStrokeQueue == null)
+                if (_undoStrokeStack == null)
                 {
-                    _undoStrokeQueue = new Stack<InkCanvasStroke>();
+                    _undoStrokeStack = new Stack<InkCanvasStroke>();
                 }
 
                 var strokes = new InkCanvasStroke();
                 strokes.InkCanvasType = InkCanvasType.RIGHT;
                 strokes.Removed = new StrokeCollection(_erasingStrokes);
-                _undoStrokeQueue.Push(strokes);
+                _undoStrokeStack.Push(strokes);
 
                 _erasingStrokes.Clear();
                 _erasingStrokes = null;
@@ -373,15 +373,15 @@ namespace GalriTix.Pdf
         {
             if (this.icLeft.EditingMode == InkCanvasEditingMode.EraseByPoint && _erasingStrokes != null && _erasingStrokes.Count > 0)
             {
-                if (_undoStrokeQueue == null)
+                if (_undoStrokeStack == null)
                 {
-                    _undoStrokeQueue = new Stack<InkCanvasStroke>();
+                    _undoStrokeStack = new Stack<InkCanvasStroke>();
                 }
 
                 var strokes = new InkCanvasStroke();
                 strokes.InkCanvasType = InkCanvasType.LEFT;
                 strokes.Removed = new StrokeCollection(_erasingStrokes);
-                _undoStrokeQueue.Push(strokes);
+                _undoStrokeStack.Push(strokes);
 
                 _erasingStrokes.Clear();
                 _erasingStrokes = null;
@@ -419,12 +419,12 @@ namespace GalriTix.Pdf
             {
                 if (this.icLeft.EditingMode == InkCanvasEditingMode.Ink || this.icLeft.EditingMode == InkCanvasEditingMode.EraseByStroke)
                 {
-                    if (_undoStrokeQueue == null)
+                    if (_undoStrokeStack == null)
                     {
-                        _undoStrokeQueue = new Stack<InkCanvasStroke>();
+                        _undoStrokeStack = new Stack<InkCanvasStroke>();
                     }
 
-                    _undoStrokeQueue.Push(new InkCanvasStroke(InkCanvasType.LEFT, e.Added, e.Removed));
+                    _undoStrokeStack.Push(new InkCanvasStroke(InkCanvasType.LEFT, e.Added, e.Removed));
                 }
             }
             else
@@ -444,12 +444,12 @@ namespace GalriTix.Pdf
             {
                 if (this.icRight.EditingMode == InkCanvasEditingMode.Ink || this.icRight.EditingMode == InkCanvasEditingMode.EraseByStroke)
                 {
-                    if (_undoStrokeQueue == null)
+                    if (_undoStrokeStack == null)
                     {
-                        _undoStrokeQueue = new Stack<InkCanvasStroke>();
+                        _undoStrokeStack = new Stack<InkCanvasStroke>();
                     }
 
-                    _undoStrokeQueue.Push(new InkCanvasStroke(InkCanvasType.RIGHT, e.Added, e.Removed));
+                    _undoStrokeStack.Push(new InkCanvasStroke(InkCanvasType.RIGHT, e.Added, e.Removed));
                 }
             }
             else
@@ -1044,15 +1044,15 @@ namespace GalriTix.Pdf
         /// </summary>
         public void RedoStroke()
         {
-            if (_redoStrokeQueue != null && _redoStrokeQueue.Count > 0)
+            if (_redoStrokeStack != null && _redoStrokeStack.Count > 0)
             {
-                var strokes = _redoStrokeQueue.Pop();
-                if (_undoStrokeQueue == null)
+                var strokes = _redoStrokeStack.Pop();
+                if (_undoStrokeStack == null)
                 {
-                    _undoStrokeQueue = new Stack<InkCanvasStroke>();
+                    _undoStrokeStack = new Stack<InkCanvasStroke>();
                 }
 
-                _undoStrokeQueue.Push(strokes);
+                _undoStrokeStack.Push(strokes);
 
                 if (strokes.InkCanvasType == InkCanvasType.LEFT)
                 {
@@ -1116,16 +1116,16 @@ namespace GalriTix.Pdf
         /// </summary>
         public void UndoStroke()
         {
-            if (_undoStrokeQueue != null && _undoStrokeQueue.Count > 0)
+            if (_undoStrokeStack != null && _undoStrokeStack.Count > 0)
             {
-                var strokes = _undoStrokeQueue.Pop();
+                var strokes = _undoStrokeStack.Pop();
 
-                if (_redoStrokeQueue == null)
+                if (_redoStrokeStack == null)
                 {
-                    _redoStrokeQueue = new Stack<InkCanvasStroke>();
+                    _redoStrokeStack = new Stack<InkCanvasStroke>();
                 }
 
-                _redoStrokeQueue.Push(strokes);
+                _redoStrokeStack.Push(strokes);
 
                 if (strokes.InkCanvasType == InkCanvasType.LEFT)
                 {
@@ -1204,14 +1204,14 @@ namespace GalriTix.Pdf
 
         public void ClearUndoRedoQueue()
         {
-            if (_undoStrokeQueue != null && _undoStrokeQueue.Count > 0)
+            if (_undoStrokeStack != null && _undoStrokeStack.Count > 0)
             {
-                _undoStrokeQueue.Clear();
+                _undoStrokeStack.Clear();
             }
 
-            if (_redoStrokeQueue != null && _redoStrokeQueue.Count > 0)
+            if (_redoStrokeStack != null && _redoStrokeStack.Count > 0)
             {
-                _redoStrokeQueue.Clear();
+                _redoStrokeStack.Clear();
             }
         }
 
