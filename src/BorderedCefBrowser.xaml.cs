@@ -163,23 +163,23 @@ namespace GalriTix
 
                 Browser.UiThreadRunSync(new Action(() =>
                 {
-                    var syncContext = TaskScheduler.FromCurrentSynchronizationContext();
+                    var uiThreadTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
 
                     // Each style step starts only in the previous step's callback, so the steps
                     // run one after another; the load callback runs after the last one.
-                    Browser.SetFontFamily(ViewerHtmlStyle, syncContext, (b) =>
+                    Browser.SetFontFamily(ViewerHtmlStyle, uiThreadTaskScheduler, (b) =>
                     {
-                        Browser.SetLineHeight(ViewerHtmlStyle, syncContext, (c) =>
+                        Browser.SetLineHeight(ViewerHtmlStyle, uiThreadTaskScheduler, (c) =>
                         {
-                            Browser.SetMargin(ViewerHtmlStyle, syncContext, (d) =>
+                            Browser.SetMargin(ViewerHtmlStyle, uiThreadTaskScheduler, (d) =>
                             {
-                                Browser.SetTextIndent(ViewerHtmlStyle, syncContext, (t) =>
+                                Browser.SetTextIndent(ViewerHtmlStyle, uiThreadTaskScheduler, (t) =>
                                 {
-                                    Browser.SetBottom(ViewerHtmlStyle, syncContext, (f) =>
+                                    Browser.SetBottom(ViewerHtmlStyle, uiThreadTaskScheduler, (f) =>
                                     {
-                                        Browser.SetTextAlign(ViewerHtmlStyle, syncContext, (g) =>
+                                        Browser.SetTextAlign(ViewerHtmlStyle, uiThreadTaskScheduler, (g) =>
                                         {
-                                            Browser.SetColor(ViewerHtmlStyle, syncContext, (r) =>
+                                            Browser.SetColor(ViewerHtmlStyle, uiThreadTaskScheduler, (r) =>
                                             {
                                                 // Clearing IsLoading here lets paints from now on
                                                 // restart the render timer.
